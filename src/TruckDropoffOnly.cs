@@ -649,9 +649,9 @@ namespace Alranix.TruckDropoffOnly
             {
                 var truckRoot = FindTruckRootForAnimation(screen);
                 TruckLiftRelay.RequestLift(
-                    amount: _truckLiftHeight.Value,
+                    upMeters: _truckLiftHeight.Value,
                     duration: _truckLiftDuration.Value,
-                    truckRoot: truckRoot
+                    hint: truckRoot
                 );
                 // The coroutine waits for the lift duration itself. The 0.01 s floor keeps a zero
                 // duration from skipping the wait entirely.
