@@ -414,8 +414,8 @@ namespace Alranix.TruckDropoffOnly
 
             // If no configured name matches, a parameterless Interact is tried anyway, even when
             // it was left out of ButtonMethodNames.
-            var i = t.GetMethod("Interact", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-            if (i != null) { i.Invoke(mb, null); return true; }
+            var interact = t.GetMethod("Interact", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+            if (interact != null) { interact.Invoke(mb, null); return true; }
 
             return false;
         }
