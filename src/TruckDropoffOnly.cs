@@ -68,7 +68,7 @@ namespace Alranix.TruckDropoffOnly
         private ConfigEntry<bool> _suppressEngineStartSound;
 
         internal static TruckDropoffOnly Instance { get; private set; }
-        internal static BepInEx.Logging.ManualLogSource Logger => Instance._logger;
+        internal static new BepInEx.Logging.ManualLogSource Logger => Instance._logger;
         private BepInEx.Logging.ManualLogSource _logger => base.Logger;
         internal Harmony Harmony { get; set; }
 
@@ -87,8 +87,8 @@ namespace Alranix.TruckDropoffOnly
         {
             Instance = this;
 
-            base.gameObject.transform.parent = null;
-            base.gameObject.hideFlags = HideFlags.HideAndDontSave;
+            gameObject.transform.parent = null;
+            gameObject.hideFlags = HideFlags.HideAndDontSave;
 
             // Config
             _forceSingleExtractor = Config.Bind("Mode", "ForceSingleExtractor", true,
